@@ -18,18 +18,17 @@ public static class LiveryExporter
         string dir = Path.Combine(paintRoot, carFolder);
         Directory.CreateDirectory(dir);
 
-        var diffuse = renderer.Render(project, template.Width, includeDecals: true,
-            includeObjectLayers: false, cleanSetup: true, clearance: false);
+        var diffuse = renderer.Render(project, template.Width, forExport: true);
         string paintFile = Path.Combine(dir, IRacingPaths.PaintFileName(id, isTeam));
         // iRacing gets a 24-bit TGA without alpha. The LMU skin below is written as 32-bit with
         // alpha.
         TgaWriter.Write24(diffuse, paintFile);
 
         string? specFile = null;
-        // The spec map is written only when the template has a specular, metallic or gloss layer.
-        // Otherwise SecondFile stays null.
+        // The spec map is written only when the template has a metallic, roughness or clearcoat
+        // layer. Otherwise SecondFile stays null.
         if (includeSpecMap && template.Layers.Any(l =>
-            l.Role is LayerRole.Specular or LayerRole.Metallic or LayerRole.GlossMap))
+            l.Role is LayerRole.SpecMetallic or LayerRole.SpecRoughness or LayerRole.SpecClearcoat))
         {
             var spec = renderer.RenderSpecMap(project);
             specFile = Path.Combine(dir, IRacingPaths.SpecFileName(id, isTeam));
@@ -45,8 +44,7 @@ public static class LiveryExporter
     {
         Directory.CreateDirectory(liveryRoot);
 
-        var diffuse = renderer.Render(project, template.Width, includeDecals: true,
-            includeObjectLayers: false, cleanSetup: true, clearance: false);
+        var diffuse = renderer.Render(project, template.Width, forExport: true);
         string skinFile = Path.Combine(liveryRoot, "customskin.tga");
         TgaWriter.Write32(diffuse, skinFile);
 

@@ -44,7 +44,7 @@ public static class LiveryTemplateFactory
         manifest.SourceFile = customskinPath;
         manifest.ImportedUtc = DateTime.UtcNow;
 
-        // 2) Base-Layer = das importierte Livery (auf Slotgröße skaliert, TGA).
+        // 2) Base-Layer = das importierte Livery (auf Slotgröße skaliert, PNG wie die übrigen Ebenen).
         TemplateLayer? baseLayer = manifest.FindFirst(LayerRole.Base);
         // If the source has no Base layer, this default file name is used and a matching layer
         // entry is inserted further down.
@@ -57,7 +57,7 @@ public static class LiveryTemplateFactory
             if (img.Width != (uint)manifest.Width || img.Height != (uint)manifest.Height)
                 img.Resize(new MagickGeometry((uint)manifest.Width, (uint)manifest.Height)
                 { IgnoreAspectRatio = true });
-            img.Format = MagickFormat.Tga;
+            img.Format = MagickFormat.Png;
             img.Write(Path.Combine(destDir, baseFile));
         }
         // Index 0 puts the added Base entry at the bottom of the layer list.

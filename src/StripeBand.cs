@@ -1,4 +1,4 @@
 namespace RacePaintShop.Core;
 
 /// <summary>Ein Streifen mit fester Farbe und Breite.</summary>
-public readonly record struct StripeBand(RgbColor Color, int Width, bool Transparent, bool Gradient = false, double Opacity = 1.0);
+public readonly record struct StripeBand(RgbColor Color, int Width, bool Transparent = false, bool Gradient = false, double Opacity = 1.0);

@@ -11,6 +11,7 @@ public enum DetectedElementType
     Signage, Text,
     Wheel, Light, Lamp, Exhaust,
     ArtImage,
+    Other,
 }
 
 public sealed record DetectedElement(

@@ -364,7 +364,7 @@ public sealed class UvIslandMap
     /// <summary>
     /// Example: r = 1 turns one pixel into a 3x3 block.
     /// </summary>
-    private static bool[] DilateMask(bool[] src, int size, int r)
+    internal static bool[] DilateMask(bool[] src, int size, int r)
     {
         // Erst waagerecht, dann senkrecht: ergibt ein Quadrat mit Kantenlänge 2r+1.
         var zeilen = new bool[src.Length];
