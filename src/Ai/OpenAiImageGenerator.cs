@@ -11,7 +11,8 @@ public sealed class OpenAiImageGenerator : IImageGenerator
 {
     private readonly string _apiKey;
     private readonly string _model;
-    private const string BaseUrl = "https://api.openai.com/v1";
+    /// <summary>Service address: OPENAI_BASE_URL if set (read per request), else the OpenAI address.</summary>
+    private static string BaseUrl => Environment.GetEnvironmentVariable("OPENAI_BASE_URL") is { Length: > 0 } url ? url.TrimEnd('/') : "https://api.openai.com/v1";
     /// <summary>
     /// One static client is shared by all instances. Its 3-minute timeout applies to every request,
     /// including the connection test.
