@@ -1,4 +1,5 @@
-// Makes lmu.psd: npm i ag-psd; node make_lmu_psd.mjs. A layer is the box around its rects [x, y, w, h, r, g, b].
+// Makes lmu.psd: npm i ag-psd; node make_lmu_psd.mjs. A layer is the box around its rects [x, y, w, h, r, g, b];
+// one without pixels is no frame for ImageMagick.
 import { writeFileSync } from 'fs';
 import { writePsdBuffer } from 'ag-psd';
 const L = (name, rects, hidden = false) => {
@@ -12,8 +13,8 @@ const L = (name, rects, hidden = false) => {
 const G = (name, children, hidden = false) => ({ name, hidden, opened: true, children });
 writeFileSync(new URL('lmu.psd', import.meta.url), writePsdBuffer({ width: 256, height: 256, children: [
   L('Disable', [[8, 8, 240, 240, 255, 255, 255]]),
-  G('Carbon Parts', [L('carbon weave', [[16, 16, 32, 32, 200, 0, 0]]), L('carbon spare', [[64, 16, 32, 32, 0, 200, 0]], true)]),
-  G('Number Plates', [L('plate', [[16, 64, 32, 32, 0, 0, 200]])]),
+  G('Carbon Parts', [L('carbon weave', [[16, 16, 32, 32, 200, 0, 0]]), L('carbon spare', [[64, 16, 32, 32, 0, 200, 0]], true), { name: 'Nummer ü' }]),
+  G('Number Plates', [L('Nummer ü', [[16, 64, 32, 32, 0, 0, 200]])]),
   G('Class Stickers', [G('GT3', [L('gt3 badge', [[64, 64, 32, 32, 200, 200, 0]])]),
     G('Hypercar', [L('hyper badge', [[112, 64, 32, 32, 200, 0, 200]])], true)]),
   G('Car Stickers', [L('sponsor', [[16, 112, 32, 32, 0, 200, 200]])], true),
