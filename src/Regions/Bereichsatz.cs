@@ -22,7 +22,7 @@ public sealed class Bereich
 /// <summary>Die Bereiche einer Vorlage, gespeichert als <c>bereiche.json</c> im Vorlagenordner.</summary>
 public sealed class Bereichsatz
 {
-    public const string DateiName = "bereiche.json";
+    private const string DateiName = "bereiche.json";
 
     public List<Bereich> Bereiche { get; set; } = [];
 

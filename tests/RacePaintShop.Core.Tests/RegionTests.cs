@@ -150,6 +150,7 @@ public class RegionTests
         Assert.Equal(new[] { CarRegion.None, CarRegion.Front, CarRegion.Hood, CarRegion.Roof, CarRegion.Rear }, r.Where((_, i) => i is 0 or > 2));
 
         var proInsel = RegionenVorschlag.ProInsel(map);
+        Assert.Equal(proInsel, Inselregionen.AusKarte(map, karte));
         double[] anteile = Inselregionen.Anteile(map, proInsel);
         Assert.Equal(1.0, anteile.Sum(), 6);
         Assert.Equal(2400.0 / map.Labels.Count(x => x > 0), anteile[(int)CarRegion.Hood], 6);
@@ -193,5 +194,20 @@ public class RegionTests
         Assert.Equal(255, Uv.Px(maske, 25, 30).R);
         Assert.Equal(0, Uv.Px(maske, 19, 30).R);
         Assert.Equal(0, Uv.Px(maske, 2, 2).R);
+    }
+
+    [Fact]
+    public void WireLinesDrawInnerAndOuterContours()
+    {
+        // A ring: outer edge 8..55, hole 24..39.
+        string cov = Uv.Img(TestData.NewDir(), "ring.png", 64, (x, y) =>
+            (x is >= 8 and <= 55 && y is >= 8 and <= 55 && !(x is >= 24 and <= 39 && y is >= 24 and <= 39) ? (byte)255 : (byte)0, 255));
+        foreach (bool inner in new[] { true, false })
+        {
+            using var img = new MagickImage(WireLines.BuildMaskPng(null, cov, inner, !inner, 1, 64));
+            Assert.Equal(inner ? 0 : 255, Uv.Px(img, 8, 30).R);
+            Assert.Equal(inner ? 255 : 0, Uv.Px(img, 23, 30).R);
+            Assert.Equal(0, Uv.Px(img, 16, 30).R);
+        }
     }
 }
