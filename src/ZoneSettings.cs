@@ -84,13 +84,14 @@ public sealed class OverlayElement
     [JsonIgnore] public string DisplayName => Path.GetFileNameWithoutExtension(ImagePath);
 
     /// <summary>
-    /// SourceRegions and Variants get new lists, so list edits on the copy leave the source alone.
+    /// SourceRegions, Variants and MasterVariants get new lists, so list edits on the copy leave the source alone.
     /// </summary>
     public OverlayElement Clone() => new()
     {
-        ImagePath = ImagePath, X = X, Y = Y, Scale = Scale, Rotation = Rotation,
+        ImagePath = ImagePath, LabelIndex = LabelIndex, X = X, Y = Y, Scale = Scale, Rotation = Rotation,
         Visible = Visible, Opacity = Opacity, BaseDesign = BaseDesign, Erase = Erase,
         SourceRegions = new List<CarRegion>(SourceRegions), Variants = new List<string>(Variants),
+        MasterVariants = new List<string>(MasterVariants),
         FillSpec = FillSpec, TextSpec = TextSpec, AufbauSpec = AufbauSpec,
         FarbkarteSpec = FarbkarteSpec, Area = Area
     };
