@@ -50,5 +50,40 @@ public class DesignTransferTests
             Assert.Equal(0, Uv.Px(img, 50, 50).A);
         }
         Assert.All(new[] { part, lines, region }, e => Assert.True(File.Exists(e.ImagePath)));
-    }
+        }
+
+    [Fact]
+    public void WordArtIsRerenderedAndMasterVariantsAreClippedAfterCloning()
+    {
+        string dir = TestData.NewDir();
+        var src = new TemplateManifest { Directory = TestData.NewDir(), Width = 640, Height = 640 };
+        var dst = new TemplateManifest { Directory = dir, Width = 1280, Height = 1280 };
+        string Master(string name, MagickColor c)
+        {
+            using var img = new MagickImage(c, 64, 64);
+            img.Write(Path.Combine(dir, name), MagickFormat.Png32);
+            return Path.Combine(dir, name);
+        }
+        using var mask = new MagickImage(MagickColors.Black, 64, 64);
+        new ImageMagick.Drawing.Drawables().FillColor(MagickColors.White).Rectangle(0, 0, 31, 63).Draw(mask);
+
+        var spec = new TextArtSpec { Text = "GT", FontFamily = "DejaVu-Sans", HeightPx = 40 };
+        var source = new LiveryProject();
+        source.Overlays.Add(new OverlayElement { ImagePath = "old.png", TextSpec = spec.ToJson(), X = 320, Y = 320, Scale = 3 });
+        string m1 = Master("m1.png", MagickColors.Red), m2 = Master("m2.png", MagickColors.Blue);
+        source.Overlays.Add(new OverlayElement { ImagePath = m2, Variants = [m1, m2], MasterVariants = [m1, m2] });
+        var project = source.CloneDesignFor("target", includeOverlays: true);
+        DesignTransfer.AdaptOverlays(project, src, dst, mask.ToByteArray(MagickFormat.Png));
+
+        var (text, ki) = (project.Overlays[0], project.Overlays[1]);
+        Assert.StartsWith("textart_", Path.GetFileName(text.ImagePath));
+        Assert.Equal((80, 640.0, 640.0, 1.0), (TextArtSpec.FromJson(text.TextSpec)!.HeightPx, text.X, text.Y, text.Scale));
+        Assert.Equal(2, ki.Variants.Count);
+        Assert.All(ki.Variants, v => Assert.StartsWith("ki_full_", Path.GetFileName(v)));
+        Assert.Equal((ki.Variants[1], 20.0), (ki.ImagePath, ki.Scale));
+        using var clipped = new MagickImage(ki.ImagePath);
+        Assert.Equal((0, 0, 255, 255), Uv.Px(clipped, 10, 10));
+        Assert.Equal(0, Uv.Px(clipped, 50, 10).A);
+        Assert.Equal(ElementKind.Ai, ElementNaming.Infer(ki));
+}
 }
