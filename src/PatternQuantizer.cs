@@ -30,11 +30,11 @@ public static class PatternQuantizer
         // Resizes and quantises the passed image in place; callers of this overload get it back
         // modified.
         img.Resize(new MagickGeometry((uint)size, (uint)size) { IgnoreAspectRatio = true });
-        // Without dithering, zones form solid areas instead of noise. With alpha, one more colour
-        // keeps the transparent area from merging into a zone.
+        // Without dithering, zones form solid areas instead of noise. With transparency, one more
+        // colour keeps the transparent area from merging into a zone.
         img.Quantize(new QuantizeSettings
         {
-            Colors = (uint)(zoneCount + (img.HasAlpha ? 1 : 0)),
+            Colors = (uint)(zoneCount + (img.IsOpaque ? 0 : 1)),
             DitherMethod = DitherMethod.No,
         });
 

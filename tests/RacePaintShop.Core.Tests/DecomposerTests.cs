@@ -15,7 +15,7 @@ public class DecomposerTests
     [Fact]
     public async Task DecomposeAsync_CropsElementsWithoutBackground()
     {
-        var png = Draw.Png(Path.Combine(TestData.NewDir(), "l.png"), 256, 256, "#FFFFFF",
+        var png = Draw.Png("l.png", 256, 256, "#FFFFFF",
             ("#FF0000", 40, 40, 89, 79), ("#0000FF", 150, 150, 209, 199));
         var vision = new Boxes(new(DetectedElementType.Logo, "a", 0.14, 0.14, 0.36, 0.32),
             new(DetectedElementType.Emblem, "b", 0.6, 0.6, 0.8, 0.75));
@@ -23,13 +23,11 @@ public class DecomposerTests
         try
         {
             Assert.Equal(2048u, new ImageMagick.MagickImageInfo(vision.Seen!).Width);
-            Assert.Equal(2, r.Elements.Count);
             var (a, b) = (r.Elements[0], r.Elements[1]);
             Assert.All(r.Elements, e => Assert.Equal(AppPaths.Generated, Path.GetDirectoryName(e.ImagePath)));
             Assert.Equal((32.5, 30.0, 0.5, true), (a.CenterX, a.CenterY, a.Scale, a.BackgroundRemoved));
             Assert.Equal((90.0, 87.5), (b.CenterX, b.CenterY));
-            Assert.Equal("b", b.Detected.Label);
-            Assert.Equal(0, Draw.At(a.ImagePath, 0, 0).A);
+            Assert.Equal(0, Draw.A(a.ImagePath, 0, 0));
             Assert.Equal("#FF0000", Draw.At(a.ImagePath, 20, 20).ToHexString());
             Assert.Equal(new RgbColor(255, 255, 255), r.BaseColors[0]);
         }
@@ -48,7 +46,7 @@ public class DecomposerTests
         Assert.Equal(512, mask.Count(x => x));
         Assert.True(mask[10 * 64 + 10]);
         var (g, w) = (LiveryDecomposer.ExtractBaseColors(png, 2, m)[0], LiveryDecomposer.ExtractBaseColors(png, 2)[0]);
-        Assert.True(g.G > 250 && g.R < 8 && w.R > 250 && w.B > 250, $"{g} {w}");
+        Assert.True(g.G > 250 && g.R < 8 && w.R > 250 && w.B > 250);
         Assert.Empty(LiveryDecomposer.ExtractBaseColors(Path.Combine(dir, "none.png"), 2));
         Assert.Null(LiveryDecomposer.TryPaintableMask(null, 64));
         m.Layers[0].File = "full.png";

@@ -6,14 +6,13 @@ namespace RacePaintShop.Core.Tests;
 public class PanelMaskTests
 {
     private static byte[] Png(int w, int h, string bg, params (string, int, int, int, int)[] r)
-        => File.ReadAllBytes(Draw.Png(Path.Combine(TestData.NewDir(), "p.png"), w, h, bg, r));
+        => File.ReadAllBytes(Draw.Png("p.png", w, h, bg, r));
 
     [Fact]
     public void BuildPng_FromWireAndCoverage_ClipsAnImage()
     {
         var dir = TestData.NewDir();
-        var wire = Draw.Png(Path.Combine(dir, "w.png"), 64, 64, "none",
-            ("#000000", 16, 16, 47, 17), ("#000000", 16, 46, 47, 47), ("#000000", 16, 16, 17, 47), ("#000000", 46, 16, 47, 47));
+        var wire = Draw.Png(Path.Combine(dir, "w.png"), 64, 64, "none", ("#000000", 16, 16, 47, 47));
         var cov = Draw.Png(Path.Combine(dir, "c.png"), 64, 64, "#000000", ("none", 10, 10, 29, 29));
         var red = Png(64, 64, "#FF0000");
         foreach (var (mask, inside, outside) in new[] {
@@ -22,7 +21,7 @@ public class PanelMaskTests
             Assert.Equal("#FFFFFF", Draw.At(mask, inside, inside).ToHexString());
             Assert.Equal("#000000", Draw.At(mask, outside, outside).ToHexString());
             var clipped = PanelMask.Clip(red, mask);
-            Assert.Equal(("#FF0000", 0), (Draw.At(clipped, inside, inside).ToHexString(), (int)Draw.At(clipped, outside, outside).A));
+            Assert.Equal(("#FF0000", 0), (Draw.At(clipped, inside, inside).ToHexString(), Draw.A(clipped, outside, outside)));
         }
     }
 
@@ -35,12 +34,12 @@ public class PanelMaskTests
 
         var mask = Png(16, 16, "#FFFFFF", ("#000000", 8, 0, 15, 15));
         var m = PanelMask.ClipMultiply(Png(16, 16, "#0000FF80"), mask);
-        Assert.Equal(("#0000FF80", 0), (Draw.At(m, 2, 2).ToHexString(), (int)Draw.At(m, 10, 2).A));
+        Assert.Equal(("#0000FF80", 0), (Draw.At(m, 2, 2).ToHexString(), Draw.A(m, 10, 2)));
 
         var white = Png(16, 16, "#FFFFFF");
         var shifted = PanelMask.OffsetAndClip(Png(16, 16, "none", ("#FF0000", 0, 0, 3, 15)), 4, 0, white);
-        Assert.Equal((0, 255, 0), ((int)Draw.At(shifted, 2, 2).A, (int)Draw.At(shifted, 5, 2).A, (int)Draw.At(shifted, 9, 2).A));
+        Assert.Equal((0, 255, 0), (Draw.A(shifted, 2, 2), Draw.A(shifted, 5, 2), Draw.A(shifted, 9, 2)));
         var half = PanelMask.OffsetScaleAndClip(Png(16, 16, "#FF0000"), 2, 0, 0.5, mask);
-        Assert.Equal((0, 255, 0, 0), ((int)Draw.At(half, 4, 8).A, (int)Draw.At(half, 7, 8).A, (int)Draw.At(half, 9, 8).A, (int)Draw.At(half, 7, 2).A));
+        Assert.Equal((0, 255, 0, 0), (Draw.A(half, 4, 8), Draw.A(half, 7, 8), Draw.A(half, 9, 8), Draw.A(half, 7, 2)));
     }
 }

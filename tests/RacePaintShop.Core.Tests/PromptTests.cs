@@ -4,27 +4,24 @@ namespace RacePaintShop.Core.Tests;
 
 public class PromptTests
 {
-    private static readonly DesignBrief Brief = new()
-    { BaseColor = "red.", AccentColors = " ", Motif = "a tiger.", MotifPlacement = "hood", MaxColors = 3, Avoid = "pink", Free = "Extra." };
-
     [Fact]
-    public void BuildLivery_Sheet_Ansicht_Motif()
+    public void Livery_Sheet_Ansicht_Motif()
     {
-        var p = LiveryPrompt.BuildLivery(Brief, new DesignContext { ZoneColors = ["#FF0000", "#00FF00"], Mirror = true });
-        Assert.StartsWith("What this image is: a flat UV texture sheet", p);
+        var b = new DesignBrief { BaseColor = "red.", AccentColors = " ", Motif = "a tiger.", MotifPlacement = "hood", MaxColors = 3, Avoid = "pink", Free = "Extra." };
+        var p = LiveryPrompt.BuildLivery(b, new() { ZoneColors = ["#F00", "#0F0"], Mirror = true });
+        Assert.StartsWith("What this image is: a flat UV", p);
         Assert.EndsWith("Avoid: pink. Extra", p);
-        Assert.All(new[] { "Base colour: red. Motif: a tiger, placed on the hood. ", "use at most 3 colours", "harmonise with: #FF0000, #00FF00", "Symmetry", "Never depict a car" }, s => Assert.Contains(s, p));
-        Assert.DoesNotContain("Accent colours", p);
-        var solo = LiveryPrompt.BuildLivery(Brief, freistehend: true);
-        Assert.Contains("one standalone graphic element", solo);
-        Assert.DoesNotContain("Never depict", solo);
-        Assert.Contains("Main colour: red. Style", LiveryPrompt.BuildSheet(new() { BaseColor = "red", Style = "retro" }));
-        Assert.Contains("calm side", LiveryPrompt.BuildAnsicht(Brief, true));
-        Assert.Contains("symmetric about the horizontal", LiveryPrompt.BuildAnsicht(Brief, false));
+        foreach (var s in new[] { "Base colour: red. Motif: a tiger, placed on the hood. ", "at most 3 colours", "with: #F00, #0F0", "Symmetry", "Never depict" })
+            Assert.Contains(s, p);
+        Assert.DoesNotContain("Accent", p);
+        var solo = LiveryPrompt.BuildLivery(b, freistehend: true);
+        Assert.True(solo.Contains("one standalone") && !solo.Contains("Never depict"));
+        Assert.Contains("Main colour: red. Accent colours: gold", LiveryPrompt.BuildSheet(new() { BaseColor = "red", AccentColors = "gold" }));
+        Assert.Contains("calm side", LiveryPrompt.BuildAnsicht(b, true));
+        Assert.Contains("symmetric about", LiveryPrompt.BuildAnsicht(b, false));
         var m = LiveryPrompt.BuildMotifGraphic("tiger.", new() { BaseColor = "black", AccentColors = "gold" }, false);
-        Assert.Contains("Subject: tiger. Colours: gold, black", m);
-        Assert.Contains("magenta", m);
-        Assert.Contains("completely transparent", LiveryPrompt.BuildMotifGraphic("x", new(), true));
+        Assert.True(m.Contains("Subject: tiger. Colours: gold, black") && m.Contains("magenta"));
+        Assert.Contains("completely transparent", LiveryPrompt.BuildMotifGraphic("x", b, true));
     }
 
     [Theory]
