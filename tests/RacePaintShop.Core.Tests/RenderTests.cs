@@ -98,7 +98,7 @@ public class RenderTests
         Png(custom, 64, 64, (0, 32, 48, 32, "#FFFF00"), (48, 32, 16, 32, "#00FFFF"));
         var p = Project();
         p.CustomPatternPath = custom;
-        p.CustomZoneCount = 3; // ImageMagick counts the transparent part as one of the colours
+        p.CustomZoneCount = 2;
         var r = new LiveryRenderer(t);
         var img = r.Render(p, 64, forExport: true);
         Assert.Equal(Col(19) + "FF", AtCell(img, 19));
