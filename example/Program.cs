@@ -39,7 +39,8 @@ var project = new LiveryProject
     ],
 };
 
-var text = new TextArtSpec { Text = "42", FontFamily = "DejaVu-Sans", HeightPx = 160, OutlineWidth = 6, Shape = TextShape.ArcUp };
+// On Linux the family goes to ImageMagick by its own name (Debian: fonts-dejavu-core).
+var text = new TextArtSpec { Text = "42", FontFamily = OperatingSystem.IsWindows() ? "Arial" : "DejaVu-Sans", HeightPx = 160, OutlineWidth = 6, Shape = TextShape.ArcUp };
 AppPaths.EnsureCreated();
 string textFile = Path.Combine(AppPaths.Generated, ElementNaming.NewFileName(ElementKind.WordArt));
 File.WriteAllBytes(textFile, TextArt.RenderPng(text));
@@ -54,7 +55,9 @@ using (var image = renderer.Render(project, 1024, forExport: false).ToMagick())
     image.Write(preview);
 Console.WriteLine($"Wrote {preview}");
 
-var result = LiveryExporter.ExportIRacing(template, project, renderer, output, "example", "12345", isTeam: false);
+// The folder given stands for the car's folder under the iRacing paint folder.
+var result = LiveryExporter.ExportIRacing(template, project, renderer, Path.GetDirectoryName(output)!,
+    Path.GetFileName(output), "12345", isTeam: false);
 Console.WriteLine($"Wrote {result.PaintFile}");
 if (result.SecondFile is not null)
     Console.WriteLine($"Wrote {result.SecondFile}");
