@@ -76,6 +76,7 @@ public class TemplateImportTests
             "1:CoverageMask:-1:001_Coverage.png", "4:WirePreview:-1:004_Wire.png"], Layers(m));
         Assert.False(File.Exists(Path.Combine(m.Directory, "002c_CarStickers.png")));
         Assert.Equal(("004_Wire.png", "001_Coverage.png"), (m.RegionSource!.File, m.PanelMaskSource!.File));
+        Assert.NotEmpty(TemplateManifest.Load(m.Directory).Spiegelbaender);
 
         string Rgba(string file, int x, int y)
         {
