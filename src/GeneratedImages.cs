@@ -69,6 +69,7 @@ public static class GeneratedImages
             {
                 Add(set, o.ImagePath);
                 foreach (var v in o.Variants) Add(set, v);
+                foreach (var m in o.MasterVariants) Add(set, m);
             }
         }
         return set;

@@ -507,10 +507,10 @@ public sealed class LiveryRenderer
 
     private static string FarbSchluessel(OverlayElement overlay, IReadOnlyList<RgbColor> zoneColors)
     {
-        // Example: zones (255,0,0) and (0,0,255) give "FF00000000FF".
+        // Example: zones (255,0,0) and (0,0,255) give the spec followed by "FF00000000FF".
         return string.IsNullOrWhiteSpace(overlay.FarbkarteSpec)
             ? ""
-            : string.Concat(zoneColors.Select(c => $"{c.R:X2}{c.G:X2}{c.B:X2}"));
+            : overlay.FarbkarteSpec + string.Concat(zoneColors.Select(c => $"{c.R:X2}{c.G:X2}{c.B:X2}"));
     }
 
     /// <summary>Farbkarte → Zonenfarben, sonst Rohbild; zentriert auf die Overlay-Position.</summary>

@@ -323,7 +323,7 @@ public static class Aufwicklung
             // row 250 this gives 0.5 versus 0.75.
             var v = art is Ansichtsart.Schaetzwert ? Math.Abs(roh) : 0.5 + roh / 2;
 
-            if (ausserhalbFrei && (v > 1 || u < 0 || u > 1))
+            if (ausserhalbFrei && (v < 0 || v > 1 || u < 0 || u > 1))
                 continue;
 
             // Clamping to 0.9999 keeps the source index below width and height when u or v reach

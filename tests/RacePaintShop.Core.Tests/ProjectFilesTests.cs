@@ -41,8 +41,9 @@ public class ProjectFilesTests
     public void GeneratedImages_FindUnusedAndDelete()
     {
         var id = Guid.NewGuid().ToString("N");
-        var f = "uvwx".Select(c => Touch(G, id + c + ".png")).ToArray();
-        var proj = Save(id + ".json", "", new OverlayElement { ImagePath = f[0], Variants = [f[1]] });
+        var f = "uvwxy".Select(c => Touch(G, id + c + ".png")).ToArray();
+        // The master of an AI element counts as used, so a later design transfer can clip it again.
+        var proj = Save(id + ".json", "", new OverlayElement { ImagePath = f[0], Variants = [f[1]], MasterVariants = [f[4]] });
         try
         {
             var (files, bytes) = GeneratedImages.FindUnused([f[2]]);

@@ -53,6 +53,15 @@ public class UnwrapTests
         Assert.Equal((0, 0, 255, 255), Px(bild, 150, 185));
         Assert.Equal(0, Px(bild, 5, 5).A);
         Assert.Equal(0, Px(bild, 150, 104).A);
+
+        // "Outside free": islands 140 rows above and below an axis with half height 110 both stay free.
+        var felder = new bool[400 * 400];
+        for (int y = 0; y < 400; y++)
+            for (int x = 100; x < 300; x++)
+                felder[y * 400 + x] = y is >= 55 and <= 65 or >= 335 and <= 345;
+        var frei = Aufwicklung.Auflegen(View(200, 100, true, Red, Blue), felder, 400, [new Aufwicklung.Band(200, 110)],
+            Ansichtsart.Flanke, 400, ausserhalbFrei: true);
+        Assert.Equal([0, 0], new[] { 60, 340 }.Select(y => Px(frei, 200, y).A));
     }
 
     [Fact]
