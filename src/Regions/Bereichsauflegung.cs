@@ -12,8 +12,7 @@ public static class Bereichsauflegung
         var gewaehlt = new HashSet<int>();
         foreach (Punkt p in bereich.Punkte)
         {
-            int l = inseln.LabelAt(Math.Clamp((int)(p.X * inseln.Size), 0, inseln.Size - 1),
-                                   Math.Clamp((int)(p.Y * inseln.Size), 0, inseln.Size - 1));
+            int l = CarParts.LabelAtNormalized(inseln, p.X, p.Y);
             if (l > 0) gewaehlt.Add(l);
         }
         var maske = new bool[groesse * groesse];
