@@ -64,7 +64,9 @@ public static class GeneratedImages
         {
             LiveryProject project;
             try { project = LiveryProject.Load(file); }
-            catch { continue; } // eine kaputte JSON darf das Aufräumen anderer Elemente nicht bremsen
+            // A broken, locked or half-written project hides which images it uses, so none may
+            // count as unused: the scan fails instead of listing them for deletion.
+            catch (Exception e) { throw new IOException($"Projektdatei '{file}' ist nicht lesbar.", e); }
             foreach (OverlayElement o in project.Overlays)
             {
                 Add(set, o.ImagePath);

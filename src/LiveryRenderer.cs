@@ -84,8 +84,9 @@ public sealed class LiveryRenderer
                 // intact.
                 var layer = GetLayer(pattern, size).Clone();
                 // Only the first three zones exist in template patterns. A higher zoneIndex leaves
-                // the mask black.
-                PatternRecolorer.Recolor(layer, MaskColor(0), MaskColor(1), MaskColor(2));
+                // the mask black. As in Render, channels past the last zone belong to the last zone.
+                var letzte = project.Zones.Count - 1;
+                PatternRecolorer.Recolor(layer, MaskColor(0), MaskColor(Math.Min(1, letzte)), MaskColor(Math.Min(2, letzte)));
                 canvas.BlendOver(layer);
             }
         }

@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using ImageMagick;
 
 namespace RacePaintShop.Core;
@@ -103,6 +104,8 @@ public static class LiveryTemplateFactory
         {
             skin = chosenPath;
             region = InsertRegion(chosenPath, remove: false);
+            // A name without "customskin" comes back unchanged and is no region export.
+            if (region == chosenPath) region = null;
         }
         // The derived name may not exist on disk; then the first TGA in the folder whose name
         // contains "customskin_region" is used, or null if there is none.
@@ -112,8 +115,9 @@ public static class LiveryTemplateFactory
                     StringComparison.OrdinalIgnoreCase));
         // Basis = immer customskin.tga (sonst landet die Maskenansicht in der
         // Base-Logik). Fehlt das Basisfile, ein anderes customskin-TGA im Ordner,
-        // sonst das gewählte.
-        string liverySource = File.Exists(skin)
+        // sonst das gewählte. A region name without "customskin_region" comes back unchanged as
+        // skin and is not taken for it.
+        string liverySource = File.Exists(skin) && skin != region
             ? skin
             : Directory.EnumerateFiles(dir, "*.tga").FirstOrDefault(f =>
                   Path.GetFileName(f).Contains("customskin",
@@ -153,22 +157,23 @@ public static class LiveryTemplateFactory
         [
             ("boxer", "porsche"), ("porsche", "porsche"), ("911", "porsche"), ("963", "porsche"),
             ("ferrari", "ferrari"), ("296", "ferrari"), ("499", "ferrari"), ("488", "ferrari"),
-            ("bmw", "bmw"), ("m4", "bmwm4"), ("m-hybrid", "bmwmhybrid"),
+            ("m4", "bmwm4"), ("m-hybrid", "bmwmhybrid"), ("bmw", "bmw"),
             ("corvette", "corvette"), ("z06", "corvette"), ("c8", "corvette"),
             ("mustang", "mustang"), ("ford", "mustang"),
-            ("aston", "aston"), ("vantage", "aston"), ("valkyrie", "valkyrie"),
+            ("valkyrie", "valkyrie"), ("aston", "aston"), ("vantage", "aston"),
             ("mclaren", "mclaren"), ("720", "mclaren"),
             ("mercedes", "mercedes"), ("amg", "mercedes"),
-            ("lambo", "lamborghini"), ("lamborghini", "lamborghini"), ("huracan", "huracan"),
+            ("huracan", "huracan"), ("lambo", "lamborghini"), ("lamborghini", "lamborghini"),
             ("sc63", "sc63"), ("lexus", "lexus"), ("rcf", "lexus"),
             ("toyota", "toyota"), ("gr010", "toyota"), ("peugeot", "peugeot"), ("9x8", "peugeot"),
             ("cadillac", "cadillac"), ("alpine", "alpine"), ("oreca", "oreca"),
         ];
         var list = templates.ToList();
-        // Key order decides. The first key found in the path that also has a matching template
-        // wins. A key with no matching template falls through to the next key.
+        // Key order decides, so a model key stands before its brand's. The first key found in the
+        // path, not inside a longer number, that also has a matching template wins. A key with no
+        // matching template falls through to the next key.
         foreach (var (key, match) in keys)
-            if (hay.Contains(key))
+            if (Regex.IsMatch(hay, $@"(?<!\d){Regex.Escape(key)}(?!\d)"))
             {
                 // Spaces are removed from names and underscores from folders, so "BMW M4" or
                 // "bmw_m4" matches "bmwm4".

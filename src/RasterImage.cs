@@ -36,7 +36,8 @@ public sealed class RasterImage {
             if (schnell && (uint)s < img.Width) {
                 img.FilterType = FilterType.Triangle;
             }
-            img.Resize((uint)s, (uint)s);
+            // Stretched like the template layers, so a non-square file still gives s × s.
+            img.Resize(new MagickGeometry((uint)s, (uint)s) { IgnoreAspectRatio = true });
         }
         return FromMagick(img);
     }
@@ -120,13 +121,17 @@ public sealed class RasterImage {
                 } else {
                     double f = sa / 255.0;
                     double inv = 1.0 - f;
-                    // Colour mixes by source coverage only, and the cast truncates: 255 at f = 0.5
-                    // over 0 gives 127.
-                    dst[di] = (byte)(src[si] * f + dst[di] * inv);
-                    dst[di + 1] = (byte)(src[si + 1] * f + dst[di + 1] * inv);
-                    dst[di + 2] = (byte)(src[si + 2] * f + dst[di + 2] * inv);
-                    // Alpha becomes sa + da·(1 − f), so 128 over 255 gives 128 + 127 = 255.
-                    dst[di + 3] = (byte)Math.Min(255, sa + dst[di + 3] * inv);
+                    // The destination colour counts with the alpha left of it under the source, and
+                    // the sum is divided by the new alpha; the cast truncates. Over an opaque pixel
+                    // 255 at f = 0.5 over 0 gives 127, over a transparent one it stays 255.
+                    double da = dst[di + 3] * inv;
+                    double a = sa + da;
+                    dst[di] = (byte)((src[si] * sa + dst[di] * da) / a);
+                    dst[di + 1] = (byte)((src[si + 1] * sa + dst[di + 1] * da) / a);
+                    dst[di + 2] = (byte)((src[si + 2] * sa + dst[di + 2] * da) / a);
+                    // Alpha a is sa plus the destination alpha·(1 − f), so 128 over 255 gives
+                    // 128 + 127 = 255.
+                    dst[di + 3] = (byte)Math.Min(255, a);
                 }
             }
         });

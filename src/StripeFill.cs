@@ -73,8 +73,10 @@ public static class StripeFill
         double sinA = Math.Cos(angleRad);
         double cosG = Math.Cos(angleRad);
         double sinG = Math.Sin(angleRad);
-        // Along coordinate of the mask centre; linear step repeats are centred on it.
-        double cu = ((cxc - maskMinX) * cosA) + ((cyc - maskMinY) * sinA);
+        // Along coordinate of the mask centre, sheared by the skew like every pixel's; linear step
+        // repeats are centred on it.
+        double cu = ((cxc - maskMinX) * cosA) + ((cyc - maskMinY) * sinA)
+            + (tanSkew * (((cxc - maskMinX) * cosG) + ((cyc - maskMinY) * sinG)));
         // Half-width of the painted window: repeatCount 3 with total 60 leaves 90 pixels each
         // side, three full periods.
         double repeatShift = repeatCount > 0 ? (repeatCount * total) / 2.0 : 0;

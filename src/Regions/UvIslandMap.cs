@@ -322,8 +322,13 @@ public sealed class UvIslandMap
         using var img = new MagickImage(wirePngPath);
         if (img.Width != (uint)size || img.Height != (uint)size)
             img.Resize(new MagickGeometry((uint)size, (uint)size) { IgnoreAspectRatio = true });
+        // Without alpha, dark lines on a light ground become the alpha, instead of all pixels
+        // turning opaque.
         if (!img.HasAlpha)
-            img.Alpha(AlphaOption.Set);
+        {
+            img.Negate();
+            img.Alpha(AlphaOption.Copy);
+        }
 
         var alpha = img.GetPixels().ToByteArray("A") ?? throw new InvalidOperationException("Drahtgitter-Alpha nicht lesbar.");
         int n = size * size;

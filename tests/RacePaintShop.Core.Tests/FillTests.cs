@@ -62,6 +62,8 @@ public class FillTests
         Assert.True(px.Contains("00FF00FF") && px.Contains("0000FFFF") && !px.Contains("FF0000FF"));
         Assert.Equal("00FF00FF 00FF0000", Px(f, LeftHalf(), (10, 4), (50, 4)));
         Assert.Equal("FFFFFFFF FFFFFF00", Px(new FillSpec { Kind = "erase" }, LeftHalf(), (10, 32), (50, 32)));
+        // A skewed step repeat stays centred on the mask.
+        Assert.Equal("0000FFFF", Px(new FillSpec { Kind = "stripes", Bands = f.Bands, Repeat = 1, Skew = 45 }, null, (32, 32)));
     }
 
     [Fact]

@@ -50,8 +50,11 @@ public class ProjectFilesTests
             Assert.Equal([f[3]], files.Where(p => p.Contains(id)));
             Assert.True(bytes >= 3);
             Assert.Equal(3, GeneratedImages.Delete([f[3], f[3]]));
+            // A project that cannot be read may use any image, so the scan fails instead of listing them.
+            Touch(AppPaths.Projects, id + "b.json");
+            Assert.Throws<IOException>(() => GeneratedImages.FindUnused());
         }
-        finally { File.Delete(proj); foreach (var p in f) File.Delete(p); }
+        finally { File.Delete(proj); File.Delete(Path.Combine(AppPaths.Projects, id + "b.json")); foreach (var p in f) File.Delete(p); }
     }
 
     [Fact]

@@ -86,8 +86,16 @@ public class RenderTests
         Assert.Equal(["FF19FFFF", "00E600FF", "007864FF", "FFFFFFFF"], new[] { 0, 1, 2, 63 }.Select(k => AtCell(spec, k)));
 
         var region = r.RenderLmuRegionMap();
+        // A non-square layer file is stretched to the square size.
+        var breit = RasterImage.FromPngFile(Pic.Png(Path.Combine(TestData.NewDir(), "w.png"), 32, 16, "#FF0000"), 16);
+        Assert.Equal((16, 16), (breit.Width, breit.Height));
         Assert.Equal(["FF0000FF", "FFFFFFFF", "FFFFFFFF", "FFFFFFFF", "FFFFFFFF", "000000FF"],
             new[] { 8, 9, 10, 11, 12, 13 }.Select(k => AtCell(region, k)));
+
+        // Two zones: the pattern's third channel belongs to the last zone, in the mask as in Render.
+        p.Zones.RemoveAt(2);
+        using var zwei = new MagickImage(r.RenderZoneMaskPng(p, 1, 64));
+        Assert.Equal(255, zwei.GetPixels().ToByteArray("R")![4 * 64 + 20]);
     }
 
     [Fact]

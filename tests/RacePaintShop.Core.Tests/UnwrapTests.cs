@@ -85,6 +85,9 @@ public class UnwrapTests
         Assert.Equal((0, 0, 255, 255), Px(bild, 220, 70));
         Assert.Equal(0, Px(bild, 150, 185).A);
         Assert.Equal(0, Px(bild, 5, 5).A);
+        // A half-transparent image keeps its colour on the blank image instead of darkening.
+        for (int i = 3; i < bilder[0].Pixels.Length; i += 4) bilder[0].Pixels[i] = 128;
+        Assert.Equal((255, 0, 0, 128), Px(KiBand.AuflegenJeBereich(manifest, bilder, Uv.S), 30, 70));
         // Across 40..100 around row 69.12, along 15..235.
         Assert.Equal(60.0 / 220, KiBand.Stauchung(manifest, 0, Uv.S), 2);
         Assert.Equal(0, KiBand.Stauchung(manifest, 1, Uv.S));
