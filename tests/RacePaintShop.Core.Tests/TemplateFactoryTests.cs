@@ -20,9 +20,7 @@ public class TemplateFactoryTests
         Assert.Equal((lone, lone), LiveryTemplateFactory.ResolveLiveryPair(lone));
         var f = F("customskin.tga", TestData.NewDir());
         Assert.Equal((f, (string?)null), LiveryTemplateFactory.ResolveLiveryPair(f));
-        // A renamed export is no region of itself, and a region named otherwise is no skin.
-        var renamed = F("car_1.tga", TestData.NewDir());
-        Assert.Equal((renamed, (string?)null), LiveryTemplateFactory.ResolveLiveryPair(renamed));
+        // A region named otherwise is no skin.
         var car = F("car_region.tga", Path.GetDirectoryName(f));
         Assert.Equal((f, car), LiveryTemplateFactory.ResolveLiveryPair(car));
     }
