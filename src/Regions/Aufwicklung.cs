@@ -28,23 +28,23 @@ public static class Aufwicklung
             return [];
 
         const int s = 64;
-        var garage = new double[s];
+        var faecher = new double[s];
 
-        foreach (var (pandrn, partner) in paare)
+        foreach (var (panel, partner) in paare)
         {
-            var y = (mitteY[pandrn] + mitteY[partner]) / 2;
+            var y = (mitteY[panel] + mitteY[partner]) / 2;
             // Pair midpoints are binned into 64 height bins, weighted by the pair's pixel area.
             // With Size 1024, a midpoint at y 300 lands in bin 18.
-            garage[Math.Clamp((int)(y / karte.Size * s), 0, s - 1)] += flaeche[pandrn] + flaeche[partner];
+            faecher[Math.Clamp((int)(y / karte.Size * s), 0, s - 1)] += flaeche[panel] + flaeche[partner];
         }
 
-        if (garage.Max() <= 0)
+        if (faecher.Max() <= 0)
             return [];
 
-        var schmaler = new List<(int A, int O, double G)>();
+        var laeufe = new List<(int Anfang, int Ende, double Gewicht)>();
         for (var i = 0; i < s;)
         {
-            if (garage[i] <= 0)
+            if (faecher[i] <= 0)
             {
                 i++;
                 continue;
@@ -57,9 +57,9 @@ public static class Aufwicklung
             // split by one empty bin stay one cluster.
             for (var luecke = 0; i < s && luecke <= 1; i++)
             {
-                if (garage[i] > 0)
+                if (faecher[i] > 0)
                 {
-                    gewicht += garage[i];
+                    gewicht += faecher[i];
                     ende = i;
                     luecke = 0;
                 }
@@ -69,16 +69,16 @@ public static class Aufwicklung
                 }
             }
 
-            schmaler.Add((anfang, ende, gewicht));
+            laeufe.Add((anfang, ende, gewicht));
         }
 
-        if (schmaler.Count == 0)
+        if (laeufe.Count == 0)
             return [];
 
-        var groesste = schmaler.Max(z => z.G);
-        var achen = new List<double>();
+        var groesste = laeufe.Max(z => z.Gewicht);
+        var achsen = new List<double>();
 
-        foreach (var (anfang, ende, gewicht) in schmaler)
+        foreach (var (anfang, ende, gewicht) in laeufe)
         {
             // Clusters lighter than 15 % of the heaviest yield no axis.
             if (gewicht < AchsenSchwelle * groesste)
@@ -87,72 +87,72 @@ public static class Aufwicklung
             var t = 0.0;
             for (var zeile = anfang; zeile <= ende; zeile++)
             {
-                k += garage[zeile];
+                k += faecher[zeile];
                 // The cluster axis is the weighted mean of bin centers in map pixels; bin 18 with
                 // Size 1024 has its center at 18.5 / 64 × 1024 = 296.
-                t += garage[zeile] * (zeile + 0.5) / s * karte.Size;
+                t += faecher[zeile] * (zeile + 0.5) / s * karte.Size;
             }
 
             if (k <= 0)
                 continue;
-            achen.Add(t / k);
+            achsen.Add(t / k);
         }
 
-        if (achen.Count == 0)
+        if (achsen.Count == 0)
             return [];
         // Three rounds reassign every pair to its nearest axis and move the axis to the weighted
         // median of its pairs' midpoints. An axis that receives no pair keeps its position.
         for (var runde = 0; runde < 3; runde++)
         {
-            var gruppen = achen.Select(_ => new List<(double Hoehe, double Gewicht)>()).ToList();
-            foreach (var (pandrn, partner) in paare)
+            var gruppen = achsen.Select(_ => new List<(double Hoehe, double Gewicht)>()).ToList();
+            foreach (var (panel, partner) in paare)
             {
-                var y = (mitteY[pandrn] + mitteY[partner]) / 2;
-                var naechste = NaechsteAchse(achen, y, out _);
-                gruppen[naechste].Add((y, flaeche[pandrn] + flaeche[partner]));
+                var y = (mitteY[panel] + mitteY[partner]) / 2;
+                var naechste = NaechsteAchse(achsen, y, out _);
+                gruppen[naechste].Add((y, flaeche[panel] + flaeche[partner]));
             }
 
-            for (var i = 0; i < achen.Count; i++)
+            for (var i = 0; i < achsen.Count; i++)
                 if (gruppen[i].Count > 0)
-                    achen[i] = GewichteterMedian(gruppen[i]);
+                    achsen[i] = GewichteterMedian(gruppen[i]);
         }
 
         var reichweite = new List<List<(double Abstand, double Gewicht)>>(
-            achen.Select(_ => new List<(double Abstand, double Gewicht)>()));
+            achsen.Select(_ => new List<(double Abstand, double Gewicht)>()));
 
-        foreach (var (pandrn, partner) in paare)
+        foreach (var (panel, partner) in paare)
         {
-            var y = (mitteY[pandrn] + mitteY[partner]) / 2;
-            var naechste = NaechsteAchse(achen, y, out _);
-            foreach (var seite in new[] { pandrn, partner })
+            var y = (mitteY[panel] + mitteY[partner]) / 2;
+            var naechste = NaechsteAchse(achsen, y, out _);
+            foreach (var seite in new[] { panel, partner })
             {
                 // A side's reach is its farthest row from the axis. The 85th weighted percentile
                 // over all sides of a band becomes its half height, so a few tall outliers do not
                 // widen it.
-                var abstand = Math.Max(Math.Abs(minY[seite] - achen[naechste]),
-                    Math.Abs(maxY[seite] - achen[naechste]));
+                var abstand = Math.Max(Math.Abs(minY[seite] - achsen[naechste]),
+                    Math.Abs(maxY[seite] - achsen[naechste]));
                 reichweite[naechste].Add((abstand, flaeche[seite]));
             }
         }
 
-        var erstreckungen = new double[achen.Count];
-        for (var i = 0; i < achen.Count; i++)
+        var erstreckungen = new double[achsen.Count];
+        for (var i = 0; i < achsen.Count; i++)
             erstreckungen[i] = reichweite[i].Count > 0
                 ? GewichtetesQuantil(reichweite[i], 0.85)
                 : 0;
 
         var belegt = Belegtmaske(karte);
-        for (var i = 0; i < achen.Count; i++)
+        for (var i = 0; i < achsen.Count; i++)
         {
             // The search span is at least 8 pixels and falls back to a quarter of the map when no
             // reach was measured.
             var suchraum = Math.Max(8,
                 erstreckungen[i] > 0 ? erstreckungen[i] : karte.Size / 4.0);
-            achen[i] = BesteSpiegelachse(belegt, karte.Size, achen[i], suchraum);
+            achsen[i] = BesteSpiegelachse(belegt, karte.Size, achsen[i], suchraum);
         }
 
         // Without a measured reach the half height falls back to half the map size.
-        return achen.Select((achse, i) =>
+        return achsen.Select((achse, i) =>
                 new Band(achse, erstreckungen[i] > 0 ? erstreckungen[i] : karte.Size / 2.0))
             .ToList();
     }
@@ -259,12 +259,12 @@ public static class Aufwicklung
         var maskengroesse = regionen.Size;
         // Region codes 1 to 6 can be targeted. Code 0 is never set, so unassigned mask cells are
         // always skipped.
-        var verwechseln = new bool[7];
+        var istZiel = new bool[7];
         foreach (var z in ziele)
         {
             var n = (byte)z;
             if (n is > 0 and < 7)
-                verwechseln[(byte)z] = true;
+                istZiel[n] = true;
         }
 
         var (von, bis) = Laengsausdehnung(regionen);
@@ -290,7 +290,7 @@ public static class Aufwicklung
             var maskx = x * maskengroesse / groesse;
             var masky = y * maskengroesse / groesse;
             var region = regionen.Index[masky * maskengroesse + maskx];
-            if (region >= verwechseln.Length || !verwechseln[region])
+            if (region >= istZiel.Length || !istZiel[region])
                 continue;
 
             var insel = abseitsAchsen is null ? 0 : abseits!.LabelAt(maskx, masky);
@@ -361,11 +361,11 @@ public static class Aufwicklung
 
         var x0 = (bild.Width - breite) / 2;
         var y0 = (bild.Height - hoehe) / 2;
-        var ungeder = new RasterImage(breite, hoehe, null);
+        var zugeschnitten = new RasterImage(breite, hoehe, null);
         for (var y = 0; y < hoehe; y++)
             Array.Copy(bild.Pixels, ((y + y0) * bild.Width + x0) * 4,
-                ungeder.Pixels, y * breite * 4, breite * 4);
-        return ungeder;
+                zugeschnitten.Pixels, y * breite * 4, breite * 4);
+        return zugeschnitten;
     }
 
     /// <summary>Legt die Ansicht auf die lackierbaren Inseln; Inseln unter <paramref name="minInselAnteil"/>
@@ -455,10 +455,10 @@ public static class Aufwicklung
             var karte = RegionenVorschlag.Zerlegen(manifest, groesse);
             if (karte.IslandCount > 0)
             {
-                var nachbarschaft = new bool[groesse * groesse];
-                for (var i = 0; i < nachbarschaft.Length && i < karte.Labels.Length; i++)
-                    nachbarschaft[i] = karte.Labels[i] > 0;
-                return nachbarschaft;
+                var lackierbar = new bool[groesse * groesse];
+                for (var i = 0; i < lackierbar.Length && i < karte.Labels.Length; i++)
+                    lackierbar[i] = karte.Labels[i] > 0;
+                return lackierbar;
             }
         }
         catch
@@ -488,8 +488,7 @@ public static class Aufwicklung
         }
 
         // Without any region the whole width from 0 to size − 1 is used.
-        var (burg, spitze) = ((int, int))(bis < 0 ? (0, groesse - 1) : (von, bis));
-        return (burg, spitze);
+        return bis < 0 ? (0, groesse - 1) : (von, bis);
     }
 
     private const double AchsenSchwelle = 0.15;
@@ -526,16 +525,16 @@ public static class Aufwicklung
             // half height 100; single-row islands get none.
             if (belegt[label] < 500)
                 continue;
-            var nah = true;
+            var abseits = true;
             foreach (var rand in new[] { kleinerRand[label], groesserRand[label] })
             foreach (var band in baender)
                 if (band.HalbeHoehe > 0 && Math.Abs(rand - band.Achse) <= band.HalbeHoehe)
-                    nah = false;
-            if (!nah)
+                    abseits = false;
+            if (!abseits)
                 continue;
-            var frei = (groesserRand[label] - kleinerRand[label]) / 2.0;
-            if (frei > 0)
-                achsen[label] = new Band(kleinerRand[label] + frei, frei);
+            var halbeHoehe = (groesserRand[label] - kleinerRand[label]) / 2.0;
+            if (halbeHoehe > 0)
+                achsen[label] = new Band(kleinerRand[label] + halbeHoehe, halbeHoehe);
         }
 
         return achsen;
@@ -593,12 +592,12 @@ public static class Aufwicklung
                 var spiegel = (int)Math.Round(2 * versatz - zeile);
                 if (spiegel < 0 || spiegel >= groesse)
                     continue;
-                var baum = zeile * groesse;
-                var andererBaum = spiegel * groesse;
+                var zeilenStart = zeile * groesse;
+                var spiegelStart = spiegel * groesse;
                 for (var spalte = 0; spalte < groesse; spalte++)
                 {
-                    var hier = belegt[baum + spalte];
-                    var andere = belegt[andererBaum + spalte];
+                    var hier = belegt[zeilenStart + spalte];
+                    var andere = belegt[spiegelStart + spalte];
                     if (hier && andere)
                         deckungen++;
                     if (hier || andere)

@@ -74,8 +74,8 @@ public sealed class UvIslandMap
             if (Labels[i] == label) seeds.Add(i);
         AddAdjacent(seeds, bruecke, panel);
 
-        var perGrenze = new HashSet<int>();
-        var grenze = new List<int>();
+        var gespiegelteInseln = new HashSet<int>();
+        var gespiegelteSeeds = new List<int>();
         // Mirror every island pixel across the vertical centre line, keeping the row. Example with
         // Size 1024: x 100 maps to x 923.
         foreach (int p in seeds)
@@ -85,12 +85,12 @@ public sealed class UvIslandMap
             int n = Labels[i];
             // A mirrored pixel that lands on the clicked island itself or on background adds
             // nothing.
-            if (n > 0 && n != label) { perGrenze.Add(n); grenze.Add(i); }
+            if (n > 0 && n != label) { gespiegelteInseln.Add(n); gespiegelteSeeds.Add(i); }
         }
-        foreach (int n in perGrenze) panel.Add(n);
+        foreach (int n in gespiegelteInseln) panel.Add(n);
         // Only mirrored pixels that hit another island seed the second search, so the opposite
         // side's neighbours join as well.
-        if (grenze.Count > 0) AddAdjacent(grenze, bruecke, panel);
+        if (gespiegelteSeeds.Count > 0) AddAdjacent(gespiegelteSeeds, bruecke, panel);
 
         return panel;
     }
@@ -165,20 +165,20 @@ public sealed class UvIslandMap
         void Union(int a, int b) { a = Find(a); b = Find(b); if (a != b) parent[a] = b; }
         for (int i = 0; i <= IslandCount; i++) parent[i] = i;
 
-        var grenzen = new List<int>[IslandCount + 1];
-        for (int i = 1; i <= IslandCount; i++) grenzen[i] = new List<int>();
+        var pixelJeInsel = new List<int>[IslandCount + 1];
+        for (int i = 1; i <= IslandCount; i++) pixelJeInsel[i] = new List<int>();
         for (int i = 0; i < Labels.Length; i++)
         {
             int l = Labels[i];
-            if (l > 0) grenzen[l].Add(i);
+            if (l > 0) pixelJeInsel[l].Add(i);
         }
 
         for (int a = 1; a <= IslandCount; a++)
         {
             // An island can have no pixels, for example after Verkleinern.
-            if (grenzen[a].Count == 0) continue;
+            if (pixelJeInsel[a].Count == 0) continue;
             var nahe = new HashSet<int>();
-            AddAdjacent(grenzen[a], bruecke, nahe);
+            AddAdjacent(pixelJeInsel[a], bruecke, nahe);
             foreach (int b in nahe) if (b != a) Union(a, b);
         }
 
@@ -293,8 +293,8 @@ public sealed class UvIslandMap
         if (!img.HasAlpha)
             img.Alpha(AlphaOption.Opaque);
 
-        var walk = img.GetPixels().ToByteArray("R") ?? throw new InvalidOperationException("Deckungsmaske nicht lesbar.");
-        var alpha = img.GetPixels().ToByteArray("A") ?? walk;
+        var rot = img.GetPixels().ToByteArray("R") ?? throw new InvalidOperationException("Deckungsmaske nicht lesbar.");
+        var alpha = img.GetPixels().ToByteArray("A") ?? rot;
         int n = size * size;
         bool frei = false, voll = false;
         // Stops as soon as both transparent and opaque pixels have been seen.
@@ -309,7 +309,7 @@ public sealed class UvIslandMap
         }
         else
         {
-            for (int i = 0; i < n; i++) mask[i] = walk[i] > 128;
+            for (int i = 0; i < n; i++) mask[i] = rot[i] > 128;
         }
         return mask;
     }
