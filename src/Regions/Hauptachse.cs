@@ -49,16 +49,16 @@ public static class Hauptachse
         }
         // The coarse axis scaled to the fine grid, e.g. 100 becomes 400; then 33 candidates from
         // 392 to 408 in half-texel steps.
-        double ferneAchse = achse / 256 * 1024, fernerWert = 0, ferneBeste = ferneAchse;
-        for (double a = ferneAchse - 8; a <= ferneAchse + 8; a += 0.5)
+        double feineAchse = achse / Grob * Fein, feinerWert = 0, feinBeste = feineAchse;
+        for (double a = feineAchse - 8; a <= feineAchse + 8; a += 0.5)
         {
             double d = Deckung(fein, Fein, a);
-            if (d > fernerWert) { fernerWert = d; ferneBeste = a; }
+            if (d > feinerWert) { feinerWert = d; feinBeste = a; }
         }
         // Stored as a fraction of the edge, e.g. 400 / 1024 = 0.390625, so callers scale it to any
         // texture size.
-        double reell = ferneBeste / 1024;
-        return new Befund(reell, fernerWert, NaseLinksBestimmen(manifest, reell));
+        double reell = feinBeste / Fein;
+        return new Befund(reell, feinerWert, NaseLinksBestimmen(manifest, reell));
     }
 
     /// <summary>
@@ -92,13 +92,13 @@ public static class Hauptachse
             // The axis runs along the rows: row r mirrors to 2·axis − r, so with axis 100.5 row 90
             // pairs with row 111.
             int gespiegelt = (int)Math.Round(2 * achse - zeile);
-            bool gleiteTag = gespiegelt >= 0 && gespiegelt < kante;
+            bool spiegelImRaster = gespiegelt >= 0 && gespiegelt < kante;
             for (int spalte = 0; spalte < kante; spalte++)
             {
                 bool a = belegt[zeile * kante + spalte];
                 // Mirror rows outside the grid count as empty, so they add to the union but never
                 // to the overlap, which lowers the score for axes near an edge.
-                bool b = gleiteTag && belegt[gespiegelt * kante + spalte];
+                bool b = spiegelImRaster && belegt[gespiegelt * kante + spalte];
                 if (a && b) gleich++;
                 if (a || b) vereint++;
             }
@@ -161,13 +161,13 @@ public static class Hauptachse
         if (!bild.HasAlpha) bild.Alpha(AlphaOption.Set);
         byte[]? alpha = bild.GetPixels().ToByteArray("A");
         if (alpha is null) return flecken;
-        var frei = new bool[512 * 512];
-        for (int i = 0; i < frei.Length && i < alpha.Length; i++) frei[i] = alpha[i] > 60;
-        var besucht = new bool[frei.Length];
+        var belegt = new bool[512 * 512];
+        for (int i = 0; i < belegt.Length && i < alpha.Length; i++) belegt[i] = alpha[i] > 60;
+        var besucht = new bool[belegt.Length];
         var stack = new Stack<int>();
-        for (int start = 0; start < frei.Length; start++)
+        for (int start = 0; start < belegt.Length; start++)
         {
-            if (!frei[start] || besucht[start]) continue;
+            if (!belegt[start] || besucht[start]) continue;
             // Pixels are marked on push, so none enters the stack twice; the explicit stack avoids
             // deep recursion on large patches.
             stack.Push(start); besucht[start] = true;
@@ -182,7 +182,7 @@ public static class Hauptachse
                     int nx = x + dx, ny = y + dy;
                     if (nx < 0 || ny < 0 || nx >= 512 || ny >= 512) continue;
                     int j = ny * 512 + nx;
-                    if (frei[j] && !besucht[j]) { besucht[j] = true; stack.Push(j); }
+                    if (belegt[j] && !besucht[j]) { besucht[j] = true; stack.Push(j); }
                 }
             }
             // Patches under 30 pixels are dropped before the ten largest are taken.

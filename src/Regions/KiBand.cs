@@ -25,7 +25,7 @@ public static class KiBand
         // On first use this works out the axis and tries to save it into the manifest.
         bool nase = Hauptachse.Von(manifest).NaseLinks;
         return Aufwicklung.Auflegen(bild, inseln, baender, Ansichtsart.Flanke, groesse,
-            Fuellart.Fuellen, bereiche, nase, kleinbauteileAussparen ? 0.002 : 0,
+            Fuellart.Fuellen, bereiche, nase, kleinbauteileAussparen ? Aufwicklung.KleinbauteilSchwelle : 0,
             Aufwicklung.Hoehenbezug.Einheitlich, true);
     }
 
