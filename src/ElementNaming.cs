@@ -36,7 +36,7 @@ public static class ElementNaming
                 return ElementKind.Erase;
             if (fill.IsPart)
                 return ElementKind.Part;
-            if (fill.Kind == "stripes")
+            if (fill.Kind == FillSpec.KindStripes)
                 return ElementKind.Stripes;
             // Stops, a missing ColorA, or two different colours (hex compared case-insensitively)
             // count as a gradient. Only two equal colours give Solid.

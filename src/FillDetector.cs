@@ -22,16 +22,16 @@ public static class FillDetector
         // Aspect is ignored so every image lands on the same grid that the mask is indexed on (y *
         // Size + x).
         m.Resize(new MagickGeometry(Size, Size) { IgnoreAspectRatio = true });
-        var ray = RasterImage.FromMagick(m);
+        var raster = RasterImage.FromMagick(m);
         var mask = LiveryDecomposer.TryPaintableMask(manifest, Size);
-        var best = new DetectedFill(DetectedFillKind.None, default, default, 0, 0, 0);
+        var none = new DetectedFill(DetectedFillKind.None, default, default, 0, 0, 0);
         double bestG = 0, bestS = 0;
         DetectedFill? bestGrad = null, bestStri = null;
         // Twelve directions from 0° to 165°; 180° and beyond would repeat these with the axis
         // reversed.
         for (int deg = 0; deg < 180; deg += 15)
         {
-            var (bins, counts, tRange) = ProjectBins(ray, mask, deg);
+            var (bins, counts, tRange) = ProjectBins(raster, mask, deg);
             var g = ScoreGradient(bins, counts, deg);
             if (g is not null && g.Confidence > bestG) { bestG = g.Confidence; bestGrad = g; }
             var s = ScoreStripes(bins, counts, deg, tRange);
@@ -41,7 +41,7 @@ public static class FillDetector
         // a None result with default colours and zero confidence comes back.
         if (bestStri is not null && bestS >= 0.75) return bestStri;
         if (bestGrad is not null && bestG >= 0.85) return bestGrad;
-        return best;
+        return none;
     }
 
     static (double[][] Bins, int[] Counts, double tRange) ProjectBins(RasterImage raster, bool[]? mask, double angleDeg)
@@ -100,28 +100,27 @@ public static class FillDetector
         var valid = ValidBins(bins, counts);
         if (valid.Count < 8) return null;
         double weightedR2Sum = 0, weightSum = 0;
-        var means = new double[3];
-        var endA = new double[3];
-        var endB = new double[3];
+        var startRgb = new double[3];
+        var endRgb = new double[3];
         for (var c = 0; c < 3; c++)
         {
             // T runs 0..1 along the axis, so the fitted line gives ColorA at T=0 (the intercept)
             // and ColorB at T=1 (intercept + slope).
             var ts = valid.Select(v => v.T).ToArray();
             var ys = valid.Select(v => v.RGB[c]).ToArray();
-            var (slope, intcept, r2) = LinearFit(ts, ys);
+            var (slope, intercept, r2) = LinearFit(ts, ys);
             var range = ys.Max() - ys.Min();
             // R² is weighted by each channel's range, so a flat channel cannot pull confidence
             // down; if every channel is flat (weightSum below 1), there is no gradient.
             weightedR2Sum += r2 * range;
             weightSum += range;
-            means[c] = Math.Clamp(intcept, 0, 255);
-            endA[c] = Math.Clamp(intcept + slope, 0, 255);
+            startRgb[c] = Math.Clamp(intercept, 0, 255);
+            endRgb[c] = Math.Clamp(intercept + slope, 0, 255);
         }
         if (weightSum < 1) return null;
         var confidence = weightedR2Sum / weightSum;
-        var colorA = new RgbColor((byte)means[0], (byte)means[1], (byte)means[2]);
-        var colorB = new RgbColor((byte)endA[0], (byte)endA[1], (byte)endA[2]);
+        var colorA = new RgbColor((byte)startRgb[0], (byte)startRgb[1], (byte)startRgb[2]);
+        var colorB = new RgbColor((byte)endRgb[0], (byte)endRgb[1], (byte)endRgb[2]);
         if (ColorDistance(colorA, colorB) < 50) return null;
 
         return new DetectedFill(
@@ -151,8 +150,8 @@ public static class FillDetector
             else runs.Add((high, 1));
         }
         // Number of high/low switches; at least four are needed.
-        var runCount = runs.Count - 1;
-        if (runCount < 4) return null;
+        var switchCount = runs.Count - 1;
+        if (switchCount < 4) return null;
 
         // ตัด run แรก/สุดท้ายทิ้ง เพราะถูกขอบ panel ตัด
         var core = runs.Count > 2 ? runs.Skip(1).Take(runs.Count - 2).ToList() : runs;
@@ -191,7 +190,7 @@ public static class FillDetector
         // แปลงความยาว run กลับเป็น width จริง ตามสัดส่วน tRange
         var scaledPx = Math.Clamp(avgRun * (tRangePx / Bins) * 4, 8, 512);
         // Fewer than six switches scale confidence down: four switches keep two thirds of it.
-        var regularity = confidence * Math.Min(1.0, runCount / 6.0);
+        var regularity = confidence * Math.Min(1.0, switchCount / 6.0);
 
         return new DetectedFill(
             DetectedFillKind.Stripes,

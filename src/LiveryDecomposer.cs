@@ -35,7 +35,7 @@ public sealed class LiveryDecomposer
             // Stretched to a square regardless of aspect ratio, like the work copy below. The
             // analyzer's box edges are used as fractions of the side, so they mark the same spot
             // in both copies.
-            work.Resize(new MagickGeometry((uint)AnalyzeSize, (uint)AnalyzeSize) { IgnoreAspectRatio = true });
+            work.Resize(new MagickGeometry(AnalyzeSize, AnalyzeSize) { IgnoreAspectRatio = true });
             work.Format = MagickFormat.Png;
             sourceBytes = work.ToByteArray();
         }
