@@ -343,10 +343,10 @@ public sealed class LiveryRenderer
                         continue;
                     }
 
-                    double g = pattern.Pixels[i];
-                    double gr = pattern.Pixels[i + 1];
-                    double b = pattern.Pixels[i + 2];
-                    var sum = b + gr + g;
+                    double b = pattern.Pixels[i];
+                    double g = pattern.Pixels[i + 1];
+                    double r = pattern.Pixels[i + 2];
+                    var sum = r + g + b;
                     if (sum < 16)
                     {
                         continue;
@@ -355,9 +355,9 @@ public sealed class LiveryRenderer
                     // The zone 1 weight comes from byte offset 2, zone 2 from offset 1 and zone 3
                     // from offset 0. Example: offsets 2/1/0 = 128/128/0 with zone values 200/100/x
                     // → 0.5·200 + 0.5·100 = 150.
-                    w1 = b / sum;
-                    w2 = gr / sum;
-                    w3 = g / sum;
+                    w1 = r / sum;
+                    w2 = g / sum;
+                    w3 = b / sum;
                 }
 
                 var value = (byte)Math.Clamp(w1 * z1 + w2 * z2 + w3 * z3, 0, 255);
@@ -386,7 +386,7 @@ public sealed class LiveryRenderer
 
                 var zone = pattern.ZoneIndex[row + x];
                 // 255 marks pixels that belong to no zone. They keep the anchor value.
-                if (zone == 255)
+                if (zone == ZonePattern.NoZone)
                 {
                     continue;
                 }

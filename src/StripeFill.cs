@@ -87,29 +87,29 @@ public static class StripeFill
 
         // Range of the mask across the stripes, so the fade runs evenly over the
         // whole design rather than per band.
-        double alongMin = double.MaxValue;
-        double alongMax = double.MinValue;
+        double acrossMin = double.MaxValue;
+        double acrossMax = double.MinValue;
         // Mask box corners projected on the across axis; the fades run along across, so these
         // extremes bound them.
         foreach ((int cxp, int cyp) in new[] { (maskMinX, maskMinY), (maskMaxX, maskMinY), (maskMinX, maskMaxY), (maskMaxX, maskMaxY) })
         {
             double a = ((cxp - maskMinX) * cosG) + ((cyp - maskMinY) * sinG);
-            if (a < alongMin)
+            if (a < acrossMin)
             {
-                alongMin = a;
+                acrossMin = a;
             }
 
-            if (a > alongMax)
+            if (a > acrossMax)
             {
-                alongMax = a;
+                acrossMax = a;
             }
         }
 
         // Keeps the fade division finite when all four corners project to the same value.
-        double alongRange = Math.Max(1e-6, alongMax - alongMin);
+        double acrossRange = Math.Max(1e-6, acrossMax - acrossMin);
         double opF0 = Math.Clamp(fadeOpacityFrom, 0, 1);
         double opF1 = Math.Clamp(fadeOpacityTo, 0, 1);
-        double fadeAlong(double ax) => Math.Clamp((ax - alongMin) / alongRange, 0, 1);
+        double fadeAlong(double ax) => Math.Clamp((ax - acrossMin) / acrossRange, 0, 1);
         double gradCoord(double ax) => fadeF0 + ((fadeF1 - fadeF0) * fadeAlong(ax));
         double fadeOpacity(double ax) => opF0 + ((opF1 - opF0) * fadeAlong(ax));
         int cumulativeBand(double coord)
@@ -337,9 +337,9 @@ public static class StripeFill
                         }
 
                         int aq = (int)rq;
-                        int ar2 = (int)rr;
+                        int ar = (int)rr;
                         double cux = 1.5 * hexS * aq;
-                        double cuy = hexS * Math.Sqrt(3) * (ar2 + (aq / 2.0));
+                        double cuy = hexS * Math.Sqrt(3) * (ar + (aq / 2.0));
                         double hx = along - cux;
                         double hy = across / crossS - cuy;
                         double hexD = 0;
@@ -368,7 +368,7 @@ public static class StripeFill
 
                         if (hexD <= hexTh)
                         {
-                            int hexBand = aq + ar2; // colour independent of distance from centre
+                            int hexBand = aq + ar; // colour independent of distance from centre
                             band = n > 1 ? 1 + (((hexBand % (n - 1)) + (n - 1)) % (n - 1)) : 0;
                         }
                         else
@@ -442,18 +442,18 @@ public static class StripeFill
                 {
                     // Interpolate from this band's colour to the next band's; the last
                     // band wraps round to band 0.
-                    StripeBand bd0 = bands[(band + 1) % n];
+                    StripeBand next = bands[(band + 1) % n];
                     double gT = Math.Clamp(gradT, 0, 1);
-                    double aCh = bd.Transparent ? 0 : (255.0 * Math.Clamp(bd.Opacity, 0, 1));
-                    double aBh = bd0.Transparent ? 0 : (255.0 * Math.Clamp(bd0.Opacity, 0, 1));
+                    double alphaFrom = bd.Transparent ? 0 : (255.0 * Math.Clamp(bd.Opacity, 0, 1));
+                    double alphaTo = next.Transparent ? 0 : (255.0 * Math.Clamp(next.Opacity, 0, 1));
                     // A transparent end takes the other end's colour, so the blend fades only
                     // alpha instead of drifting towards the stored colour.
-                    RgbColor ca = bd.Transparent ? bd0.Color : bd.Color;
-                    RgbColor cbC = bd0.Transparent ? bd.Color : bd0.Color;
-                    dest[i] = (byte)Math.Round(ca.R + ((cbC.R - ca.R) * gT));
-                    dest[i + 1] = (byte)Math.Round(ca.G + ((cbC.G - ca.G) * gT));
-                    dest[i + 2] = (byte)Math.Round(ca.B + ((cbC.B - ca.B) * gT));
-                    dest[i + 3] = (byte)Math.Round(aCh + ((aBh - aCh) * gT));
+                    RgbColor colorFrom = bd.Transparent ? next.Color : bd.Color;
+                    RgbColor colorTo = next.Transparent ? bd.Color : next.Color;
+                    dest[i] = (byte)Math.Round(colorFrom.R + ((colorTo.R - colorFrom.R) * gT));
+                    dest[i + 1] = (byte)Math.Round(colorFrom.G + ((colorTo.G - colorFrom.G) * gT));
+                    dest[i + 2] = (byte)Math.Round(colorFrom.B + ((colorTo.B - colorFrom.B) * gT));
+                    dest[i + 3] = (byte)Math.Round(alphaFrom + ((alphaTo - alphaFrom) * gT));
                 }
                 else
                 {
