@@ -22,7 +22,7 @@ public static class DesignTransfer
         // Line thickness is given relative to a 1024 px render and scaled to the actual render
         // size, never below 1. For example, thickness 3 at size 2048 gives 6, and at size 256
         // round(0.75) gives 1.
-        static int ScaleThk(int q, int z) => Math.Max(1, (int)Math.Round(q * z / 1024.0));
+        static int ScaleThk(int thickness, int size) => Math.Max(1, (int)Math.Round(thickness * size / 1024.0));
         if (target.Overlays.Count == 0) return;
         RegionMap? srcMap = TryLoadRegionMap(sourceManifest);
         RegionMap? dstMap = TryLoadRegionMap(targetManifest);
@@ -32,11 +32,11 @@ public static class DesignTransfer
         double textScale = Math.Min(
             targetManifest.Width / (double)Math.Max(1, sourceManifest.Width),
             targetManifest.Height / (double)Math.Max(1, sourceManifest.Height));
-        string vornam = Path.GetFileName(targetManifest.Directory);
-        // One stamp is shared by the whole call, so file names rely on textIdx to stay distinct.
-        // textIdx is shared by all branches and advances only when a file is written.
+        string templateName = Path.GetFileName(targetManifest.Directory);
+        // One stamp is shared by the whole call, so file names rely on fileIdx to stay distinct.
+        // fileIdx is shared by all branches and advances only when a file is written.
         string stamp = DateTime.Now.ToString("yyyyMMdd_HHmmss");
-        int textIdx = 0;
+        int fileIdx = 0;
         foreach (OverlayElement el in target.Overlays)
         {
             // WordArt: mit dem Größenverhältnis der Vorlagen neu rastern und neu positionieren.
@@ -50,9 +50,9 @@ public static class DesignTransfer
                     TextArtSpec scaled = spec.ScaledCopy(textScale);
                     byte[] png = TextArt.RenderPng(scaled);
                     AppPaths.EnsureCreated();
-                    string dest = Path.Combine(AppPaths.Generated, $"textart_{vornam}_{stamp}_{textIdx:D2}.png");
+                    string dest = Path.Combine(AppPaths.Generated, $"textart_{templateName}_{stamp}_{fileIdx:D2}.png");
                     File.WriteAllBytes(dest, png);
-                    textIdx++;
+                    fileIdx++;
                     el.ImagePath = dest;
                     el.TextSpec = scaled.ToJson();
                     (el.X, el.Y) = MapPosition(el.X, el.Y, sourceManifest, srcMap, targetManifest, dstMap);
@@ -66,7 +66,6 @@ public static class DesignTransfer
             // KI-Element mit Master-Varianten: Varianten auf die Panelmaske der Zielvorlage zuschneiden.
             if (el.MasterVariants.Count > 0 && targetPanelMaskPng is not null)
             {
-                byte[] panelMask = targetPanelMaskPng;
                 try
                 {
                     // This keeps the same variant selected after clipping. IndexOf gives -1 when
@@ -80,15 +79,15 @@ public static class DesignTransfer
                         // Missing master files are skipped, so outPaths can be shorter than
                         // MasterVariants. This is why keepIndex is clamped below.
                         if (!File.Exists(p)) continue;
-                        byte[] clipped = PanelMask.Clip(File.ReadAllBytes(p), panelMask);
+                        byte[] clipped = PanelMask.Clip(File.ReadAllBytes(p), targetPanelMaskPng);
                         string dest = Path.Combine(AppPaths.Generated,
-                            $"ki_full_{vornam}_{stamp}_{textIdx:D2}_{(outPaths.Count + 1):D2}.png");
+                            $"ki_full_{templateName}_{stamp}_{fileIdx:D2}_{(outPaths.Count + 1):D2}.png");
                         File.WriteAllBytes(dest, clipped);
                         outPaths.Add(dest);
                     }
                     if (outPaths.Count > 0)
                     {
-                        textIdx++;
+                        fileIdx++;
                         // A single result leaves Variants empty, and Infer only treats more than
                         // one variant as AI.
                         el.Variants = outPaths.Count > 1 ? outPaths : new List<string>();
@@ -115,12 +114,12 @@ public static class DesignTransfer
                     byte[]? grayPng = targetPanelMaskPng;
                     if (fill.IsPart)
                     {
-                        var paint = targetManifest.FindFirst(LayerRole.WirePreview);
+                        var wire = targetManifest.FindFirst(LayerRole.WirePreview);
                         var cover = targetManifest.FindFirst(LayerRole.CoverageMask);
-                        if (paint is not null || cover is not null)
+                        if (wire is not null || cover is not null)
                         {
                             UvIslandMap map = CarParts.Detect(
-                                paint is null ? null : targetManifest.LayerPath(paint),
+                                wire is null ? null : targetManifest.LayerPath(wire),
                                 cover is null ? null : targetManifest.LayerPath(cover), size);
                             // PartX and PartY must be set for part fills. If either is null, the
                             // exception is caught and the element is only repositioned.
@@ -136,9 +135,9 @@ public static class DesignTransfer
                             {
                                 AppPaths.EnsureCreated();
                                 string partDest = Path.Combine(AppPaths.Generated,
-                                    $"part_{vornam}_{stamp}_{textIdx:D2}.png");
+                                    $"part_{templateName}_{stamp}_{fileIdx:D2}.png");
                                 File.WriteAllBytes(partDest, part.Value.Png);
-                                textIdx++;
+                                fileIdx++;
                                 // pk converts render-space pixels to template pixels. For example,
                                 // a part at X=100, W=50, size 1024, on a 2048 template is centred
                                 // at (100+25)*2 = 250.
@@ -154,12 +153,12 @@ public static class DesignTransfer
                     else if (fill.IsLines)
                     {
                         // Linienmaske aus Drahtgitter und Abdeckungsmaske der Zielvorlage neu bestimmen.
-                        var paint = targetManifest.FindFirst(LayerRole.WirePreview);
+                        var wire = targetManifest.FindFirst(LayerRole.WirePreview);
                         var cover = targetManifest.FindFirst(LayerRole.CoverageMask);
-                        if (paint is not null || cover is not null)
+                        if (wire is not null || cover is not null)
                         {
                             grayPng = WireLines.BuildMaskPng(
-                                paint is null ? null : targetManifest.LayerPath(paint),
+                                wire is null ? null : targetManifest.LayerPath(wire),
                                 cover is null ? null : targetManifest.LayerPath(cover),
                                 fill.LinesInner, fill.LinesOuter,
                                 ScaleThk(fill.LineThickness, size), size);
@@ -178,9 +177,9 @@ public static class DesignTransfer
                     }
                     byte[] png = fill.BuildPng(grayPng, size);
                     AppPaths.EnsureCreated();
-                    string dest = Path.Combine(AppPaths.Generated, $"{fill.Kind}_{vornam}_{stamp}_{textIdx:D2}.png");
+                    string dest = Path.Combine(AppPaths.Generated, $"{fill.Kind}_{templateName}_{stamp}_{fileIdx:D2}.png");
                     File.WriteAllBytes(dest, png);
-                    textIdx++;
+                    fileIdx++;
                     el.ImagePath = dest;
                     el.X = targetManifest.Width / 2.0;
                     el.Y = targetManifest.Height / 2.0;

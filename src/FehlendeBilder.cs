@@ -44,7 +44,7 @@ public static class FehlendeBilder
         string projectsRoot = projektOrdner ?? AppPaths.Projects;
         string templatesRoot = vorlagenOrdner ?? AppPaths.Templates;
         // Blank folder entries are dropped. The explicit or default folders come before the
-        // project's own folders at 367, so they win when a name exists in both.
+        // project's own folders, so they win when a name exists in both.
         var orte = (suchOrdner ?? new[] { AppPaths.Generated, AppPaths.Shared, AppPaths.Patterns })
             .Where(o => !string.IsNullOrWhiteSpace(o)).ToList();
         var result = new List<FehlendesBild>();

@@ -177,8 +177,6 @@ public static class GradientFill
             .OrderBy(s => s.Pos)
             .ToArray();
 
-        static double H(double a, double b) => Math.Sqrt(a * a + b * b);
-
         // Panel-Bounds aus der Maske; sonst das ganze Bild.
         int x0 = 0, y0 = 0, x1 = size - 1, y1 = size - 1;
         if (maskPng is not null && TryMaskBounds(maskPng, size, out var bx0, out var by0, out var bx1, out var by1))

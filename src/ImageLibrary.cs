@@ -50,18 +50,18 @@ public static class ImageLibrary
         var usage = new Dictionary<string, (int On, int Off)>(StringComparer.OrdinalIgnoreCase);
         foreach (var (project, _) in projects)
         {
-            foreach (var element in project.Overlays
+            foreach (var group in project.Overlays
                 .Where(o => !string.IsNullOrEmpty(o.ImagePath) && File.Exists(o.ImagePath))
                 .GroupBy(o => o.ImagePath!, StringComparer.OrdinalIgnoreCase))
             {
                 // TryGetValue leaves counts at (0, 0) for a path not yet seen, so the first
                 // project starts from zero.
-                usage.TryGetValue(element.Key, out var counts);
+                usage.TryGetValue(group.Key, out var counts);
                 // A project counts once per image even if it places that image several times. It
                 // counts as shown when any of those copies is visible.
-                if (element.Any(o => o.Visible)) counts.On++;
+                if (group.Any(o => o.Visible)) counts.On++;
                 else counts.Off++;
-                usage[element.Key] = counts;
+                usage[group.Key] = counts;
             }
         }
         var result = new List<LibraryCar>();

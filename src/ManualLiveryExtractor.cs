@@ -77,7 +77,7 @@ public sealed class ManualLiveryExtractor
         int sy = Math.Clamp((int)(ny * _size), 0, _size - 1);
         var px = _work.Pixels;
         int seedIdx = (sy * _size + sx) * 4;
-        var seed = (R: px[seedIdx], G: px[seedIdx + 1], B: px[seedIdx + 2]);
+        var seed = (B: px[seedIdx], G: px[seedIdx + 1], R: px[seedIdx + 2]);
 
         var inMask = new bool[_size * _size];
         var queue = new Queue<int>();
@@ -89,9 +89,9 @@ public sealed class ManualLiveryExtractor
             int o = pos * 4;
             // Each channel is compared with the seed colour, not with the neighbour, so a gradient
             // cannot creep beyond the tolerance. Alpha is ignored.
-            if (Math.Abs(px[o] - seed.R) > tolerance
+            if (Math.Abs(px[o] - seed.B) > tolerance
                 || Math.Abs(px[o + 1] - seed.G) > tolerance
-                || Math.Abs(px[o + 2] - seed.B) > tolerance)
+                || Math.Abs(px[o + 2] - seed.R) > tolerance)
                 return;
             // Marking on enqueue guarantees each pixel enters the queue at most once.
             inMask[pos] = true;

@@ -186,13 +186,12 @@ public static class TextArt
                 double red, green, blue;
                 if (richPixels is not null)
                 {
-                    var q = idx * 4;
-                    red = richPixels[q];
-                    green = richPixels[q + 1];
-                    blue = richPixels[q + 2];
+                    red = richPixels[p];
+                    green = richPixels[p + 1];
+                    blue = richPixels[p + 2];
 
                     // Alpha der Füllung mit der Textabdeckung multiplizieren.
-                    srcA = (byte)(srcA * richPixels[q + 3] / 255);
+                    srcA = (byte)(srcA * richPixels[p + 3] / 255);
                 }
                 else
                 {
@@ -230,9 +229,9 @@ public static class TextArt
             var depthMask = outlineMask ?? fillMask;
             depthBuffer = new RasterImage(width, height);
             var eDst = depthBuffer.Pixels;
-            var b3 = spec.Angle3D * Math.PI / 180d;
-            var dir3X = Math.Cos(b3);
-            var dir3Y = Math.Sin(b3);
+            var angle3DRad = spec.Angle3D * Math.PI / 180d;
+            var dir3X = Math.Cos(angle3DRad);
+            var dir3Y = Math.Sin(angle3DRad);
             // The farthest copy is painted first so that nearer copies land on top of it.
             for (var dp = depth3D; dp >= 1; dp--)
             {
@@ -374,7 +373,7 @@ public static class TextArt
                 tmp[r * w + c] = max;
             }
 
-        var out2 = new byte[w * h];
+        var result = new byte[w * h];
         for (var r = 0; r < h; r++)
             for (var c = 0; c < w; c++)
             {
@@ -383,9 +382,9 @@ public static class TextArt
                 var to = Math.Min(h - 1, r + radius);
                 for (var k = from; k <= to; k++)
                     if (tmp[k * w + c] > max) max = tmp[k * w + c];
-                out2[r * w + c] = max;
+                result[r * w + c] = max;
             }
 
-        return out2;
+        return result;
     }
 }

@@ -31,15 +31,15 @@ public static class Bausteine
         var bausteine = new List<Baustein>();
         foreach (var stueck in liste.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
         {
-            var teile = stueck.IndexOf('=');
-            if (teile < 0)
+            var trenner = stueck.IndexOf('=');
+            if (trenner < 0)
             {
                 bausteine.Add(new Baustein(stueck, stueck));
                 continue;
             }
 
-            var anzeige = stueck[..teile].Trim();
-            var wert = stueck[(teile + 1)..].Trim();
+            var anzeige = stueck[..trenner].Trim();
+            var wert = stueck[(trenner + 1)..].Trim();
             if (anzeige.Length == 0)
                 continue;
 
